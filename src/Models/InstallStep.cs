@@ -1,0 +1,13 @@
+namespace torvodex.Models;
+
+public static class UpdateTargetExtension
+{
+    public static string PathName(this InstallTarget target)
+        => target switch
+        {
+            InstallTarget.FRONT => "Frontend",
+            InstallTarget.BACK => "Backend",
+            _ => "",
+            
+        };
+}
