@@ -260,7 +260,7 @@ public class IISInstaller
                     return false;
                 }
 
-                if (siteDialog == SiteDialog.Main)
+                if (siteDialog == SiteDialog.Basic)
                 {
                     ConfigManager.Config.BasePath = sitePath;
                 }

@@ -7,7 +7,7 @@ public class InstallerConfig
 {
     public string PackageId { get; set; } // obriviawserver  o obriviaservice
     public string NugetUrl { get; set; } // url del Nuget
-    public static string PackagesRoot => Path.Combine("C:", "ObriviaPackages");
+    public static string PackagesRoot => Path.GetFullPath(OperatingSystem.IsWindows() ? @"C:\ObriviaPackages" : "ObriviaPackages");
     public string PackagePath => Path.Combine(PackagesRoot, PackageId);
 
     public string CachePath => Path.Combine(PackagePath, "cache");

@@ -4,7 +4,6 @@ using System.Windows.Interop;
 using ModernWpf;
 using torvodex.Helpers;
 using torvodex.Models;
-using torvodex.Models.JsonConverter;
 using torvodex.Services;
 
 
@@ -27,7 +26,7 @@ namespace torvodex
             ConfigManager.LoadFromEmbeddedResource("torvodex.Config.config.json");
             EventLogger.InitLog(ConfigManager.Config.LogSourceName, ConfigManager.Config.LogName);
             NugetWarmup.StartOnLaunch();
-            _ = ConfigManager.InitializeOfficialSources();
+            ConfigManager.InitializeOfficialSources();
             ConfigManager.Config.isIISinstalled = _iisInstaller.IsIISInstalled();
             ConfigManager.Config.isSQLinstalled = _sqlInstaller.IsSQLServerInstalled();
             ConfigManager.Config.sqlType = _sqlInstaller.getSqlSuggestion();

@@ -14,7 +14,7 @@ namespace torvodex.Services
 {
     public class NavigationManager
     {
-        private readonly MainWindow _window;
+        private readonly Views.SignatureWindowB _window;
         private Animation _animation;
         private readonly InstallerManager _installerManager;
 
@@ -27,7 +27,7 @@ namespace torvodex.Services
         private bool IsBackendSelected => _window.chkBack?.IsOn == true;
         private bool IsSpecificVersionSelected => _window.chkSpecificVersion?.IsOn == true;
 
-        public NavigationManager(MainWindow window, Animation animation, InstallerManager installerManager)
+        public NavigationManager(Views.SignatureWindowB window, Animation animation, InstallerManager installerManager)
         {
             _window = window;
             _animation = animation;
@@ -513,7 +513,7 @@ namespace torvodex.Services
                         return true;
 
                     // Si existe: ¿está vacío de verdad?
-                    if (!Utils.IsDirectoryEffectivelyEmpty(fullDest, ignoreObriviaTemp: true))
+                    if (!Utils.IsDirectoryEffectivelyEmpty(fullDest, ignoreSingleWebConfig: true))
                     {
                         string t = (target == InstallTarget.FRONT) ? "Frontend" : "Backend";
                         await Owner._window.ShowNotificationAsync(
@@ -560,7 +560,7 @@ namespace torvodex.Services
                             return true;
 
                         // Si existe pero está “vacío de verdad” → permitir reutilizar
-                        if (Utils.IsDirectoryEffectivelyEmpty(iisPhysicalPath, ignoreObriviaTemp: true))
+                        if (Utils.IsDirectoryEffectivelyEmpty(iisPhysicalPath, ignoreSingleWebConfig: true))
                             return true;
 
                         // Si existe y tiene algo dentro → sí bloquea

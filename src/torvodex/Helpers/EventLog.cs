@@ -64,16 +64,16 @@ namespace torvodex.Helpers
             string message,
             ConfigManager.ObriviaEventLog eventType,
             string title = null,
-            [CallerMemberName] string callerMethod = "")
+            [CallerMemberName] string source = "")
         {
             try
             {
                 if (!OperatingSystem.IsWindows())
                 {
                     if (string.IsNullOrEmpty(title))
-                        message = $"ObriviaInstaller.{callerMethod}: {message}";
+                        message = $"ObriviaInstaller.{source}: {message}";
                     else
-                        message = $"ObriviaInstaller.{callerMethod}.{title}: {message}";
+                        message = $"ObriviaInstaller.{source}.{title}: {message}";
 
                     Console.WriteLine($"[{eventType.ToString().ToUpper()}] {message}");
                     return;
@@ -84,9 +84,9 @@ namespace torvodex.Helpers
                 Enum.TryParse(eventType.ToString(), out type);
 
                 if (string.IsNullOrEmpty(title))
-                    message = $"ObriviaInstaller.{callerMethod}.{type.ToString().ToUpper()}: {message}";
+                    message = $"ObriviaInstaller.{source}.{type.ToString().ToUpper()}: {message}";
                 else
-                    message = $"ObriviaInstaller.{callerMethod}.{title}: {message}";
+                    message = $"ObriviaInstaller.{source}.{title}: {message}";
 
                 using (var eventLog = new EventLog(_logName))
                 {

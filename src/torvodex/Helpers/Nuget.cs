@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using NuGet.Configuration;
+using NuGet.Protocol;
 using NuGet.Protocol.Core.Types;
 using NuGet.Versioning;
 using System.Linq;

@@ -5,7 +5,7 @@ namespace torvodex.Helpers
     public static class NugetWarmupHelper
     {
         public static string PackagePathFor(string packageId)
-            => Path.Combine("C:", "ObriviaPackages", packageId);
+            => Path.Combine(torvodex.Models.InstallerConfig.PackagesRoot, packageId);
 
         public static string CachePathFor(string packageId)
             => Path.Combine(PackagePathFor(packageId), "cache");

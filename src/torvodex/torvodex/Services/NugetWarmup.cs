@@ -109,8 +109,8 @@ namespace torvodex.Services
                     }
                 }
 
-                var cacheRepository = ObriviaInstaller.GetRepository(cachePath, "Cache repository", forceCreation: true);
-                var destRepository = ObriviaInstaller.GetRepository(packagesPath, "Source repository", forceCreation: true);
+                var cacheRepository = ObriviaInstaller.GetRepository(cachePath, "Cache repository", isLocal: true);
+                var destRepository = ObriviaInstaller.GetRepository(packagesPath, "Source repository", isLocal: true);
 
                 // Resuelve dependencias del paquete (para el tfm objetivo)
                 var deps = await ResolveDependenciesAsync(resolvedId, version, remoteRepository, frameworkMoniker).ConfigureAwait(false);

@@ -299,13 +299,15 @@ namespace torvodex.Models
                     : ConfigManager.Config.SiteName;
 
                 ConfigureIISApplication(physicalPath, siteNameForIIS);
-
-                ConfigManager.Config.PackageId = ConfigManager.Config.PackageId.Replace(installTarget.PathName(), "{Core}");
             }
             catch (Exception ex)
             {
                 EventLogger.Log($"Error instalando {installTarget}: {ex.Message}", ConfigManager.ObriviaEventLog.Error);
                 throw new Exception($"Error instalando {installTarget}: {ex.Message}");
+            }
+            finally
+            {
+                ConfigManager.Config.PackageId = ConfigManager.Config.PackageId.Replace(installTarget.PathName(), "{Core}");
             }
         }
 
@@ -403,7 +405,7 @@ namespace torvodex.Models
             }
         }
 
-        public static async Task<NuGetVersion> GetLatestVersionAsync(string packageId, SourceRepository repository, bool preReleaseVersions)
+        public static async Task<NuGetVersion> GetLatestVersionAsync(string packageId, SourceRepository repository, bool preReleaseVersions = false)
         {
             try
             {
@@ -535,7 +537,7 @@ namespace torvodex.Models
             }
         }
 
-        public static SourceRepository GetRepository(string path, string name, bool isLocal)
+        public static SourceRepository GetRepository(string path, string name, bool isLocal = false)
         {
             try
             {
