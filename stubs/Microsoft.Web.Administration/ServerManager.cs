@@ -37,12 +37,12 @@ namespace Microsoft.Web.Administration
                 pool.StartMode = Enum.Parse<StartMode>((string)p.Attribute("startMode"));
                 var pm = p.Element("processModel")!;
                 pool.ProcessModel.IdentityType = Enum.Parse<ProcessModelIdentityType>((string)pm.Attribute("identityType"));
-                pool.ProcessModel.IdleTimeout = TimeSpan.Parse((string)pm.Attribute("idleTimeout"));
+                pool.ProcessModel.IdleTimeout = (TimeSpan)pm.Attribute("idleTimeout");
                 pool.ProcessModel.LoadUserProfile = (bool)pm.Attribute("loadUserProfile");
                 var restart = p.Element("periodicRestart")!;
-                pool.Recycling.PeriodicRestart.Time = TimeSpan.Parse((string)restart.Attribute("time"));
+                pool.Recycling.PeriodicRestart.Time = (TimeSpan)restart.Attribute("time");
                 foreach (var s in restart.Elements("schedule"))
-                    pool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse((string)s.Attribute("value")));
+                    pool.Recycling.PeriodicRestart.Schedule.Add((TimeSpan)s.Attribute("value"));
             }
             foreach (var s in root.Elements("sites").Elements("site"))
             {
