@@ -99,14 +99,20 @@ public class IISInstaller
 
         ProcessStartInfo downloadInfo = new ProcessStartInfo(
             "powershell",
-            $"-Command \"Invoke-WebRequest -Uri {url} -OutFile {outputPath}\""
+            $"-Command \"Invoke-WebRequest -Uri {url} -OutFile '{outputPath.Replace("'", "''")}'\""
         )
         {
             UseShellExecute = false,
             CreateNoWindow = true
         };
 
-        Process.Start(downloadInfo)?.WaitForExit();
+        using var download = Process.Start(downloadInfo);
+        download?.WaitForExit();
+        if (download?.ExitCode != 0)
+        {
+            EventLogger.Log($"Error downloading NET Hosting. Code error: {download?.ExitCode}", ConfigManager.ObriviaEventLog.Error, source: "InstallIISNetHosting");
+            return false;
+        }
 
         var startInfo = new ProcessStartInfo
         {
@@ -187,7 +193,7 @@ public class IISInstaller
             appPool.AutoStart = true;
             appPool.StartMode = StartMode.AlwaysRunning;
             appPool.ProcessModel.IdleTimeout = TimeSpan.Zero;
-            appPool.ProcessModel.IdentityType = ProcessModelIdentityType.LocalSystem;
+            appPool.ProcessModel.IdentityType = ProcessModelIdentityType.ApplicationPoolIdentity;
             appPool.Recycling.PeriodicRestart.Time = TimeSpan.FromMinutes(0);
             appPool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse("01:00:00"));
             appPool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse("15:00:00"));
@@ -221,7 +227,6 @@ public class IISInstaller
                 if (siteDialog == SiteDialog.Backend)
                 {
                     poolName = effectiveProjectName + ".Backend.ApplicationPool";
-                    ConfigManager.Config.BackendBasePath = sitePath;
                 }
 
                 if (iisManager.ApplicationPools.Any(p => p.Name.Equals(poolName, StringComparison.OrdinalIgnoreCase)))
@@ -236,7 +241,7 @@ public class IISInstaller
                 appPool.AutoStart = true;
                 appPool.StartMode = StartMode.AlwaysRunning;
                 appPool.ProcessModel.IdleTimeout = TimeSpan.Zero;
-                appPool.ProcessModel.IdentityType = ProcessModelIdentityType.LocalSystem;
+                appPool.ProcessModel.IdentityType = ProcessModelIdentityType.ApplicationPoolIdentity;
                 appPool.Recycling.PeriodicRestart.Time = TimeSpan.FromMinutes(0);
                 appPool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse("01:00:00"));
                 appPool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse("15:00:00"));
@@ -267,6 +272,10 @@ public class IISInstaller
                 if (siteDialog == SiteDialog.Frontend)
                 {
                     ConfigManager.Config.FrontendBasePath = sitePath;
+                }
+                if (siteDialog == SiteDialog.Backend)
+                {
+                    ConfigManager.Config.BackendBasePath = sitePath;
                 }
 
                 Directory.CreateDirectory(sitePath);

@@ -31,7 +31,7 @@ public class IISTests
         var binding = Assert.Single(manager.Sites["Nuevo"].Bindings);
         Assert.Equal(("http", "*:8090:obrivia.local"), (binding.Protocol, binding.BindingInformation));
         Assert.Equal("Nuevo.ApplicationPool", manager.Sites["Nuevo"].Applications["/"].ApplicationPoolName);
-        Assert.Contains(manager.ApplicationPools, p => p.Name == "Nuevo.ApplicationPool");
+        Assert.Equal(ProcessModelIdentityType.ApplicationPoolIdentity, manager.ApplicationPools.Single(p => p.Name == "Nuevo.ApplicationPool").ProcessModel.IdentityType);
     }
 
     [Theory]

@@ -1,5 +1,6 @@
 using Microsoft.Web.Administration;
 using Newtonsoft.Json.Linq;
+using NuGet.Versioning;
 using torvodex.Helpers;
 using torvodex.Models;
 using torvodex.Services;
@@ -48,6 +49,7 @@ public class InstallTests
         Assert.Equal("http://localhost:8085/vp", (string)back["FrontendEndpoint"]);
         Assert.Contains(@"Server=localhost\OBRIVIA;", (string)back["ConnectionStrings"]["ConfConnectionString"]);
         Assert.Contains("Password=Clave_1!", (string)back["ConnectionStrings"]["DataConnectionString"]);
+        Assert.DoesNotContain("Integrated Security", (string)back["ConnectionStrings"]["ConfConnectionString"]);
 
         using var manager = new ServerManager();
         var site = manager.Sites[StateFixture.SiteName];
@@ -55,6 +57,7 @@ public class InstallTests
         Assert.Equal(Installed("Frontend"), site.Applications["/vp"].VirtualDirectories["/"].PhysicalPath);
         Assert.Equal("Mi Proyecto.Backend.ApplicationPool", site.Applications["/vp/backend"].ApplicationPoolName);
         Assert.Contains(manager.ApplicationPools, p => p.Name == "Mi Proyecto.Backend.ApplicationPool");
+        Assert.All(manager.ApplicationPools, p => Assert.Equal(ProcessModelIdentityType.ApplicationPoolIdentity, p.ProcessModel.IdentityType));
         Assert.Equal("Obrivia.{Core}", ConfigManager.Config.PackageId);
     }
 
@@ -74,15 +77,27 @@ public class InstallTests
         Assert.False(File.Exists(Installed("Backend", "Obrivia.Frontend.dll")));
     }
 
+    // Versión escrita sin normalizar y una dependencia con otra versión que la del paquete
     [Fact]
     public async Task TakesASpecificVersionFromTheUserRepository()
     {
         ConfigManager.Config.NugetUrl = _state.UserFeed;
-        ConfigManager.Config.SpecificVersion = "1.5.0";
+        ConfigManager.Config.SpecificVersion = "1.5";
 
         await new ObriviaInstaller().StartInstallationAsync(true, false);
 
         Assert.Equal("1.5.0", File.ReadAllText(Installed("Frontend", "version.txt")));
+        Assert.True(File.Exists(Installed("Frontend", "Obrivia.Common.dll")));
+        Assert.Equal(["cache"], Directory.GetDirectories(NugetWarmupHelper.PackagePathFor("Obrivia.Frontend")).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public async Task PreparingOneVersionHoldsBackTheOtherVersionsOfThePackage()
+    {
+        await using var preparing = await PrepCoordinator.AcquireAsync("Obrivia.Frontend", NuGetVersion.Parse("2.0.0"));
+
+        await Assert.ThrowsAsync<TimeoutException>(() =>
+            PrepCoordinator.AcquireAsync("Obrivia.Frontend", NuGetVersion.Parse("1.0.0"), TimeSpan.FromMilliseconds(500)));
     }
 
     [Fact]

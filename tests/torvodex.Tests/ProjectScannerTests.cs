@@ -63,6 +63,23 @@ public class ProjectScannerTests
         Assert.Equal("/Resources/projectIcon.png", found.IconPath);
     }
 
+    // Salida de un proyecto SDK en bin/<config>/<framework>, junto a una carpeta que no se puede leer
+    [Fact]
+    public async Task FindsAModernProjectPastAnUnreadableFolder()
+    {
+        Write("Nuevo/Nuevo.sln");
+        Write("Nuevo/NuevoWebapp/bin/Release/net8.0/obrivia.dll");
+        Write("Nuevo/NuevoWebapp/NuevoWebapp.csproj", "<TargetFramework>net8.0</TargetFramework>");
+        var locked = Directory.CreateDirectory(Path.Combine(_root, "Cerrada"));
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(locked.FullName, UnixFileMode.None);
+
+        var found = Assert.Single(await _scanner.ScanObriviaProjectsAsync(_root));
+
+        Assert.Equal(Path.Combine(_root, "Nuevo", "NuevoWebapp"), found.WebProjectPath);
+        Assert.Equal("Actualizable", found.ProjectType);
+    }
+
     [Fact]
     public async Task SkipsTestProjectsAndSolutionlessFolders()
     {

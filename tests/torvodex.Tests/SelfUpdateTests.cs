@@ -88,6 +88,16 @@ public class SelfUpdateTests
     }
 
     [Fact]
+    public void DryRunChangesNothingAndKeepsTheSource()
+    {
+        Assert.True(Run("--dry-run"));
+
+        Assert.Equal("viejo", File.ReadAllText(Path.Combine(Dst, "a.txt")));
+        Assert.True(File.Exists(Path.Combine(Src, "a.txt")));
+        Assert.Equal("viejo --skip-update-check", Relaunched());
+    }
+
+    [Fact]
     public void AMissingSourceIsRefused()
     {
         var ex = Assert.Throws<ArgumentException>(() =>

@@ -30,12 +30,12 @@ public class StateFixture
         {
             WriteAppPackage(Feed, core, "1.0.0");
             WriteAppPackage(Feed, core, "2.0.0", core == "Frontend" ? "Obrivia.Common" : null);
-            WriteAppPackage(UserFeed, core, "1.5.0");
+            WriteAppPackage(UserFeed, core, "1.5.0", "Obrivia.Common", "2.0.0");
         }
-        WritePackage(Feed, "Obrivia.Common", "2.0.0", null, ("lib/net9.0/Obrivia.Common.dll", "common"));
+        WritePackage(Feed, "Obrivia.Common", "2.0.0", null, null, ("lib/net9.0/Obrivia.Common.dll", "common"));
         // El id del updater va en minúsculas: el instalador busca su carpeta extraída como
         // "obrivia.updater.*", y aquí (al contrario que en Windows) los nombres distinguen mayúsculas.
-        WritePackage(Feed, "obrivia.updater", "1.0.0", null, ("lib/net9.0/Obrivia.Updater.dll", "updater"));
+        WritePackage(Feed, "obrivia.updater", "1.0.0", null, null, ("lib/net9.0/Obrivia.Updater.dll", "updater"));
 
         File.WriteAllText(ConfigPath, JsonSerializer.Serialize(new
         {
@@ -60,16 +60,16 @@ public class StateFixture
         manager.CommitChanges();
     }
 
-    private static void WriteAppPackage(string feed, string core, string version, string? dependency = null)
-        => WritePackage(feed, "Obrivia." + core, version, dependency,
+    private static void WriteAppPackage(string feed, string core, string version, string? dependency = null, string? dependencyVersion = null)
+        => WritePackage(feed, "Obrivia." + core, version, dependency, dependencyVersion,
             ("contentFiles/any/any/conf/appsettings.json", """{ "ProjectName": "", "ConnectionStrings": { "ConfConnectionString": "", "DataConnectionString": "" } }"""),
             ("contentFiles/any/any/version.txt", version),
             ($"lib/net9.0/Obrivia.{core}.dll", core));
 
-    private static void WritePackage(string feed, string id, string version, string? dependency, params (string Path, string Text)[] files)
+    private static void WritePackage(string feed, string id, string version, string? dependency, string? dependencyVersion, params (string Path, string Text)[] files)
     {
         Directory.CreateDirectory(feed);
-        var deps = dependency == null ? "" : $"""<dependencies><group targetFramework="net9.0"><dependency id="{dependency}" version="{version}" /></group></dependencies>""";
+        var deps = dependency == null ? "" : $"""<dependencies><group targetFramework="net9.0"><dependency id="{dependency}" version="{dependencyVersion ?? version}" /></group></dependencies>""";
         using var zip = ZipFile.Open(Path.Combine(feed, $"{id.ToLowerInvariant()}.{version}.nupkg"), ZipArchiveMode.Create);
         var entries = files.Append(($"{id}.nuspec", $"""
             <?xml version="1.0" encoding="utf-8"?>

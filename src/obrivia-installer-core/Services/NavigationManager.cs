@@ -104,10 +104,20 @@ namespace torvodex.Services
             if (_window.chkIIS.IsOn)
             {
                 _window.ShowLoading("Desplegando IIS...");
-                await Task.Run(() =>
+                try
                 {
-                    _installerManager.InstallIIS();
-                });
+                    await Task.Run(() =>
+                    {
+                        if (!_installerManager.InstallIIS())
+                            throw new Exception("dism no pudo habilitar IIS. Consulta el visor de eventos.");
+                    });
+                }
+                catch (Exception ex)
+                {
+                    _window.HideLoading();
+                    await _window.ShowNotificationAsync("Error al instalar IIS: " + ex.Message, "#f80707", 3000);
+                    return;
+                }
                 _window.chkIIS.IsEnabled = false;
                 _window.chkIISLabel.Content = (object)"IIS (Already Installed)";
                 _window.chkIIS.IsOn = false;
@@ -231,6 +241,10 @@ namespace torvodex.Services
                 {
                     ChangeStep(_window.IISConfigBackend, _window.SQLSettings, InstallStep.SQLConfig, forward: false);
                 }
+                else if (IsNugetSelected)
+                {
+                    ChangeStep(_window.IISConfigBackend, _window.NugetSettings, InstallStep.NugetConfig, forward: false);
+                }
                 else
                 {
                     ChangeStep(_window.IISConfigBackend, _window.ComponentSelectionPage, InstallStep.Components, forward: false);
@@ -243,6 +257,10 @@ namespace torvodex.Services
             if (IsSQLSelected)
             {
                 ChangeStep(_window.IISConfig, _window.SQLSettings, InstallStep.SQLConfig, forward: false);
+            }
+            else if (IsNugetSelected)
+            {
+                ChangeStep(_window.IISConfig, _window.NugetSettings, InstallStep.NugetConfig, forward: false);
             }
             else
             {

@@ -26,7 +26,6 @@ namespace torvodex.Helpers
             {
                 EventLog.CreateEventSource(logSourceName, logName);
                 Console.WriteLine("Event source created: " + logSourceName + ".");
-                return;
             }
 
             // Vistas personalizadas (idempotente)

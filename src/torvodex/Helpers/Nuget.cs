@@ -28,7 +28,7 @@ namespace torvodex.Helpers
                 var findPackageResource = await repository.GetResourceAsync<FindPackageByIdResource>();
 
                 // Crear un cache context para evitar problemas al acceder a los paquetes
-                var sourceCacheContext = new SourceCacheContext { NoCache = true };
+                using var sourceCacheContext = new SourceCacheContext { NoCache = true };
 
                 // Obtener todas las versiones
                 var versions = await findPackageResource.GetAllVersionsAsync(

@@ -9,15 +9,16 @@ namespace torvodex.Helpers
 {
     public static class PrepCoordinator
     {
-        // Normaliza el nombre de archivo del lock por packageId+versión
+        // Normaliza el nombre de archivo del lock
         private static string Sanitize(string s) =>
             System.Text.RegularExpressions.Regex.Replace(s, @"[^A-Za-z0-9_.-]", "_");
 
+        // Un lock por paquete: todas sus versiones se preparan en las mismas carpetas
         private static string LockPath(string packageId, NuGetVersion v)
         {
             var dir = NugetWarmupHelper.PackagePathFor(packageId);
             Directory.CreateDirectory(dir);
-            return Path.Combine(dir, $".preparing-{Sanitize(v.ToNormalizedString())}.lock");
+            return Path.Combine(dir, $".preparing-{Sanitize(packageId)}.lock");
         }
 
         /// <summary>

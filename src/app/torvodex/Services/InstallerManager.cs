@@ -26,8 +26,8 @@ namespace torvodex.Services
             if (sql)
                 _sqlInstaller.InstallSqlServer(instanceName, saPassword);
 
-            if (!_iisInstaller.IsIISNetHostingInstalled())
-                _iisInstaller.InstallIISNetHosting();
+            if (!_iisInstaller.IsIISNetHostingInstalled() && !_iisInstaller.InstallIISNetHosting())
+                throw new Exception("No se pudo instalar el .NET Hosting. Consulta el visor de eventos.");
 
             await _obriviaInstaller.StartInstallationAsync(frontend, backend).ConfigureAwait(false);
             ConfigManager.Config.CurrentStepTimeline = InstallStepTimeline.Finish;

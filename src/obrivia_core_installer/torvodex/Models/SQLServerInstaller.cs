@@ -97,11 +97,11 @@ namespace torvodex.Models
             EventLogger.Log("Start download SQL Server setup", ObriviaEventLog.Information);
             if (ConfigManager.Config.sqlType == SqlType.Developer)
             {
-                RunProcess(SqlBootstrapperPath, "/Q /Action=Download /MediaPath=" + TempFolder);
+                RunProcess(SqlBootstrapperPath, "/Q /Action=Download /MediaPath=\"" + Path.TrimEndingDirectorySeparator(TempFolder) + "\"");
             }
             else
             {
-                RunProcess(SqlExpressBootstrapperPath, "/Q /Action=Download /MediaPath=" + TempFolder);
+                RunProcess(SqlExpressBootstrapperPath, "/Q /Action=Download /MediaPath=\"" + Path.TrimEndingDirectorySeparator(TempFolder) + "\"");
             }
             EventLogger.Log("Finish download SQL Server setup", ObriviaEventLog.Information);
         }
@@ -137,11 +137,11 @@ namespace torvodex.Models
             EventLogger.Log("Start extracting SQL Server setup", ObriviaEventLog.Information);
             if (ConfigManager.Config.sqlType == SqlType.Developer)
             {
-                RunProcess(GetSqlInstallerPath(), "/Q /X:" + SqlExtractPath);
+                RunProcess(GetSqlInstallerPath(), "/Q /X:\"" + SqlExtractPath + "\"");
             }
             else
             {
-                RunProcess(GetSqlExpressInstallerPath(), "/Q /X:" + SqlExpressExtractPath);
+                RunProcess(GetSqlExpressInstallerPath(), "/Q /X:\"" + SqlExpressExtractPath + "\"");
             }
             EventLogger.Log("Finish extracting SQL Server setup", ObriviaEventLog.Information);
         }
@@ -183,6 +183,7 @@ namespace torvodex.Models
             if(!IsSqlServerRunning(instanceName))
             {
                 EventLogger.Log("Error installing SQL Server, can't find service running", ObriviaEventLog.Error);
+                throw new Exception("Error al instalar SQL Server: el servicio de la instancia " + instanceName + " no está en ejecución.");
             } else
             {
                 EventLogger.Log("Finish installing SQL Server and instance: " + instanceName, ObriviaEventLog.Information);
@@ -229,7 +230,7 @@ namespace torvodex.Models
             try
             {
                 EventLogger.Log("Start executing ps: " + filePath, ObriviaEventLog.Information);
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -246,8 +247,9 @@ namespace torvodex.Models
                 process.Start();
 
                 // Leer la salida estándar y de error
+                var errorTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorTask.Result;
 
                 process.OutputDataReceived += (sender, e) =>
                 {
@@ -282,7 +284,7 @@ namespace torvodex.Models
             catch (Exception e)
             {
                 EventLogger.Log("Error executing process: " + filePath + " Error: " + e.Message, ObriviaEventLog.Error);
-                return string.Empty;
+                throw;
             }
         }
     }

@@ -112,8 +112,9 @@ namespace torvodex.Services
                 Log("Start updated exe failed: " + ex);
             }
 
-            // ===== Limpieza =====
-            TryDeleteDirectory(src);
+            // ===== Limpieza (no en DRY-RUN) =====
+            if (!dryRunEffective)
+                TryDeleteDirectory(src);
             Log("=== SelfUpdate done ===");
 
             return true;

@@ -147,7 +147,7 @@ namespace torvodex.Services
                 var pkgIdentity = new PackageIdentity(packageId, version);
                 var framework = NuGet.Frameworks.NuGetFramework.ParseFolder(frameworkMoniker);
 
-                var cacheContext = new SourceCacheContext { NoCache = true };
+                using var cacheContext = new SourceCacheContext { NoCache = true };
                 var result = await depInfo.ResolvePackage(
                     pkgIdentity,
                     framework,

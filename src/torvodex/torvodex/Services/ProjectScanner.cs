@@ -33,13 +33,13 @@ namespace torvodex.Services
             var results = new List<ProjectCandidate>();
 
             // Busca todos los archivos obrivia.dll en la ruta indicada (incluyendo subcarpetas)
-            var obriviaDlls = Directory.EnumerateFiles(rootFolder, "obrivia.dll", SearchOption.AllDirectories)
+            var obriviaDlls = Directory.EnumerateFiles(rootFolder, "obrivia.dll", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Where(f => f.Contains(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar));
 
             foreach (var dll in obriviaDlls)
             {
-                // Sube niveles hasta los proyectos. De .../MiProyectoWebapp/bin/obrivia.dll a .../MiProyectoWebapp y a su carpeta padre
-                var webProjectPath = Directory.GetParent(Directory.GetParent(dll).FullName).FullName;
+                // Sube niveles hasta los proyectos. De .../MiProyectoWebapp/bin/obrivia.dll (o bin/<config>/<framework>/obrivia.dll) a .../MiProyectoWebapp y a su carpeta padre
+                var webProjectPath = dll.Substring(0, dll.LastIndexOf(Path.DirectorySeparatorChar + "bin" + Path.DirectorySeparatorChar));
                 var obriviaPath = Directory.GetParent(webProjectPath).FullName;
 
                 var projectFolders = Directory.EnumerateDirectories(obriviaPath);
@@ -294,6 +294,10 @@ namespace torvodex.Services
                 if (!string.IsNullOrWhiteSpace(result.ConvertedCode))
                 {
                     await File.WriteAllTextAsync(csFilePath, result.ConvertedCode);
+                }
+                else
+                {
+                    throw new Exception("No se pudo convertir a C# el archivo " + vbFile);
                 }
             }
         }

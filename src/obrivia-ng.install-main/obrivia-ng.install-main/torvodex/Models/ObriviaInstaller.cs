@@ -279,8 +279,8 @@ namespace torvodex.Models
                 if (installTarget == InstallTarget.BACK)
                 {
                     hasSql = ConfigManager.Config.SQLInstance != null && ConfigManager.Config.SQLPassword != null;
-                    confConn = $"Server=localhost\\{ConfigManager.Config.SQLInstance};Integrated Security=true;Initial Catalog=CoreDatabase;User ID=sa;Password={ConfigManager.Config.SQLPassword};Encrypt=False";
-                    dataConn = $"Server=localhost\\{ConfigManager.Config.SQLInstance};Integrated Security=true;Initial Catalog=CoreDatabase;User ID=sa;Password={ConfigManager.Config.SQLPassword};Encrypt=False";
+                    confConn = $"Server=localhost\\{ConfigManager.Config.SQLInstance};Initial Catalog=CoreDatabase;User ID=sa;Password={ConfigManager.Config.SQLPassword};Encrypt=False";
+                    dataConn = $"Server=localhost\\{ConfigManager.Config.SQLInstance};Initial Catalog=CoreDatabase;User ID=sa;Password={ConfigManager.Config.SQLPassword};Encrypt=False";
                 }
 
                 ModifyAppSettings(
@@ -576,7 +576,7 @@ namespace torvodex.Models
                 Directory.Delete(installedVersionPath, recursive: true);
             }
 
-            var directories = Directory.GetDirectories(packagePath, "*." + version);
+            var directories = Directory.GetDirectories(packagePath).Where(d => Directory.EnumerateFiles(d, "*.nuspec").Any()).ToArray();
             if (!directories.Any())
                 throw new DirectoryNotFoundException("No package folders matching version " + version + " found in: " + packagePath);
 
@@ -950,7 +950,7 @@ namespace torvodex.Models
             pool.AutoStart = true;
             pool.StartMode = StartMode.AlwaysRunning;
             pool.ProcessModel.IdleTimeout = TimeSpan.Zero;
-            pool.ProcessModel.IdentityType = ProcessModelIdentityType.LocalSystem;
+            pool.ProcessModel.IdentityType = ProcessModelIdentityType.ApplicationPoolIdentity;
             pool.Recycling.PeriodicRestart.Time = TimeSpan.FromMinutes(0);
             pool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse("01:00:00"));
             pool.Recycling.PeriodicRestart.Schedule.Add(TimeSpan.Parse("15:00:00"));
