@@ -14,7 +14,7 @@ namespace torvodex.Helpers
             System.Text.RegularExpressions.Regex.Replace(s, @"[^A-Za-z0-9_.-]", "_");
 
         // Un lock por paquete: todas sus versiones se preparan en las mismas carpetas
-        private static string LockPath(string packageId, NuGetVersion v)
+        private static string LockPath(string packageId)
         {
             var dir = NugetWarmupHelper.PackagePathFor(packageId);
             Directory.CreateDirectory(dir);
@@ -28,7 +28,7 @@ namespace torvodex.Helpers
         public static async Task<AsyncFileLock> AcquireAsync(string packageId, NuGetVersion version,
             TimeSpan? timeout = null, CancellationToken ct = default)
         {
-            var path = LockPath(packageId, version);
+            var path = LockPath(packageId);
             timeout ??= TimeSpan.FromMinutes(15);
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
