@@ -31,8 +31,8 @@ namespace torvodex
             ConfigManager.Config.isSQLinstalled = _sqlInstaller.IsSQLServerInstalled();
             ConfigManager.Config.sqlType = _sqlInstaller.getSqlSuggestion();
             ConfigManager.Config.CurrentStep = InstallStep.Options;
-            Views.SignatureWindowB signatureWindowB = new Views.SignatureWindowB();
-            signatureWindowB.Show();
+            Views.MainWindow mainWindow = new Views.MainWindow();
+            mainWindow.Show();
         }
     }
 

@@ -14,7 +14,7 @@ namespace torvodex.Services
 {
     public class NavigationManager
     {
-        private readonly Views.SignatureWindowB _window;
+        private readonly Views.MainWindow _window;
         private Animation _animation;
         private readonly InstallerManager _installerManager;
 
@@ -27,7 +27,7 @@ namespace torvodex.Services
         private bool IsBackendSelected => _window.chkBack?.IsOn == true;
         private bool IsSpecificVersionSelected => _window.chkSpecificVersion?.IsOn == true;
 
-        public NavigationManager(Views.SignatureWindowB window, Animation animation, InstallerManager installerManager)
+        public NavigationManager(Views.MainWindow window, Animation animation, InstallerManager installerManager)
         {
             _window = window;
             _animation = animation;
@@ -185,7 +185,7 @@ namespace torvodex.Services
 
                     if (!IsBackendSelected) //ONLY FRONTEND
                     {
-                        _window.CotinueText.Visibility = Visibility.Hidden;
+                        _window.ContinueText.Visibility = Visibility.Hidden;
                         _window.InstallText.Visibility = Visibility.Visible;
                     }
 
@@ -299,7 +299,7 @@ namespace torvodex.Services
             ConfigManager.Config.CurrentStep = nextStep;
             UpdateStepIndicators(nextStep);
 
-            _window.CotinueText.Visibility = nextStep is InstallStep.IISConfig or InstallStep.IISConfigBack ? Visibility.Hidden : Visibility.Visible;
+            _window.ContinueText.Visibility = nextStep is InstallStep.IISConfig or InstallStep.IISConfigBack ? Visibility.Hidden : Visibility.Visible;
             _window.InstallText.Visibility = nextStep is InstallStep.IISConfig or InstallStep.IISConfigBack ? Visibility.Visible : Visibility.Hidden;
         }
 

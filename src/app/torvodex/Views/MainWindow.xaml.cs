@@ -10,7 +10,7 @@ using torvodex.Services;
 namespace torvodex.Views
 {
     // Ventana del asistente: cada paso es un StackPanel de MainContainer y NavigationManager los recorre.
-    public partial class SignatureWindowB : Window
+    public partial class MainWindow : Window
     {
         private const string ErrorColor = "#f80707";
         private const string SuccessColor = "#2eb2ab";
@@ -19,7 +19,7 @@ namespace torvodex.Views
         private readonly InstallerManager _installerManager = new InstallerManager();
         private readonly NavigationManager _navigation;
 
-        public SignatureWindowB()
+        public MainWindow()
         {
             InitializeComponent();
             _navigation = new NavigationManager(this, _animation, _installerManager);
