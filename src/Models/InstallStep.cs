@@ -1,6 +1,6 @@
 namespace torvodex.Models;
 
-public static class UpdateTargetExtension
+public static class InstallTargetExtension
 {
     public static string PathName(this InstallTarget target)
         => target switch

@@ -74,7 +74,7 @@ namespace torvodex.Models
             }
         }
 
-        public void DownloadSqlBootstrapperAsync()
+        public void DownloadSqlBootstrapper()
         {
             EventLogger.Log("Start download SQL Server Bootstrapper", ObriviaEventLog.Information);
             using (var webClient = new WebClient())
@@ -151,7 +151,7 @@ namespace torvodex.Models
             ConfigManager.Config.CurrentStepTimeline = InstallStepTimeline.InstallSQL;
             StepChanged?.Invoke(InstallStepTimeline.InstallSQL);
 
-            DownloadSqlBootstrapperAsync();
+            DownloadSqlBootstrapper();
             DownloadMediaSqlInstaller();
             ExtractSetupFiles();
             
@@ -192,7 +192,7 @@ namespace torvodex.Models
             ConfigManager.Config.SQLInstance = instanceName;
             ConfigManager.Config.SQLPassword = saPassword;
 
-            DownloadAndInstallSsmsAsync();
+            DownloadAndInstallSsms();
         }
 
         public bool IsSqlServerRunning(string instanceName)
@@ -212,7 +212,7 @@ namespace torvodex.Models
             return output.Contains("Running");
         }
 
-        public void DownloadAndInstallSsmsAsync()
+        public void DownloadAndInstallSsms()
         {
             EventLogger.Log("Start download SSMS", ObriviaEventLog.Information);
             using (var webClient = new WebClient())
