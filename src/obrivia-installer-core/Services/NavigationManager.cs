@@ -9,12 +9,13 @@ using System.Windows;
 using System.Windows.Controls;
 using torvodex.Helpers;
 using torvodex.Models;
+using torvodex.Views;
 using Microsoft.Web.Administration;
 namespace torvodex.Services
 {
     public class NavigationManager
     {
-        private readonly Views.MainWindow _window;
+        private readonly MainWindow _window;
         private Animation _animation;
         private readonly InstallerManager _installerManager;
 
@@ -23,11 +24,10 @@ namespace torvodex.Services
             _window.chkSQLExpress?.IsOn == true;
 
         private bool IsFrontendSelected => _window.chkFront?.IsOn == true;
-        private bool IsNugetSelected => _window.chkSpecificVersion?.IsOn == true;
         private bool IsBackendSelected => _window.chkBack?.IsOn == true;
         private bool IsSpecificVersionSelected => _window.chkSpecificVersion?.IsOn == true;
 
-        public NavigationManager(Views.MainWindow window, Animation animation, InstallerManager installerManager)
+        public NavigationManager(MainWindow window, Animation animation, InstallerManager installerManager)
         {
             _window = window;
             _animation = animation;
@@ -96,7 +96,7 @@ namespace torvodex.Services
         {
             if (!IsFrontendSelected && !IsBackendSelected)
             {
-                await _window.ShowNotificationAsync("Al menos una de las aplicaciones tiene que estar marcada", "#f80707", 3000);
+                await _window.ShowNotificationAsync("Al menos una de las aplicaciones tiene que estar marcada", MainWindow.ErrorColor, 3000);
                 return;
             }
 
@@ -115,11 +115,11 @@ namespace torvodex.Services
                 catch (Exception ex)
                 {
                     _window.HideLoading();
-                    await _window.ShowNotificationAsync("Error al instalar IIS: " + ex.Message, "#f80707", 3000);
+                    await _window.ShowNotificationAsync("Error al instalar IIS: " + ex.Message, MainWindow.ErrorColor, 3000);
                     return;
                 }
                 _window.chkIIS.IsEnabled = false;
-                _window.chkIISLabel.Content = (object)"IIS (Already Installed)";
+                _window.chkIISLabel.Content = "IIS (Already Installed)";
                 _window.chkIIS.IsOn = false;
                 _window.HideLoading();
             }
@@ -150,7 +150,7 @@ namespace torvodex.Services
         {
             if (_window.VersionCombo.Visibility != Visibility.Visible || _window.VersionCombo.SelectedItem == null)
             {
-                await _window.ShowNotificationAsync("Debes buscar versiones y seleccionar una antes de continuar.", "#f80707", 3000);
+                await _window.ShowNotificationAsync("Debes buscar versiones y seleccionar una antes de continuar.", MainWindow.ErrorColor, 3000);
                 return;
             }
 
@@ -217,7 +217,7 @@ namespace torvodex.Services
             {
                 ChangeStep(_window.IISConfigFrontend, _window.SQLSettings, InstallStep.SQLConfig, forward: false);
             }
-            else if (IsNugetSelected)
+            else if (IsSpecificVersionSelected)
             {
                 ChangeStep(_window.IISConfigFrontend, _window.NugetSettings, InstallStep.NugetConfig, forward: false);
             }
@@ -241,7 +241,7 @@ namespace torvodex.Services
                 {
                     ChangeStep(_window.IISConfigBackend, _window.SQLSettings, InstallStep.SQLConfig, forward: false);
                 }
-                else if (IsNugetSelected)
+                else if (IsSpecificVersionSelected)
                 {
                     ChangeStep(_window.IISConfigBackend, _window.NugetSettings, InstallStep.NugetConfig, forward: false);
                 }
@@ -258,7 +258,7 @@ namespace torvodex.Services
             {
                 ChangeStep(_window.IISConfig, _window.SQLSettings, InstallStep.SQLConfig, forward: false);
             }
-            else if (IsNugetSelected)
+            else if (IsSpecificVersionSelected)
             {
                 ChangeStep(_window.IISConfig, _window.NugetSettings, InstallStep.NugetConfig, forward: false);
             }
@@ -321,13 +321,13 @@ namespace torvodex.Services
 
             if (string.IsNullOrWhiteSpace(packageId))
             {
-                await _window.ShowNotificationAsync("El nombre del paquete NuGet no puede estar vacío", "#f80707", 3000);
+                await _window.ShowNotificationAsync("El nombre del paquete NuGet no puede estar vacío", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(url))
             {
-                await _window.ShowNotificationAsync("La url/path del repositorio no puede estar vacío", "#f80707", 3000);
+                await _window.ShowNotificationAsync("La url/path del repositorio no puede estar vacío", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
@@ -341,13 +341,13 @@ namespace torvodex.Services
 
             if (string.IsNullOrWhiteSpace(instanceName))
             {
-                await _window.ShowNotificationAsync("El nombre de la instancia no puede estar vacía", "#f80707", 3000);
+                await _window.ShowNotificationAsync("El nombre de la instancia no puede estar vacía", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
             if (!IsValidSaPassword(password, out var errorMessage))
             {
-                await _window.ShowNotificationAsync(errorMessage, "#f80707", 3000);
+                await _window.ShowNotificationAsync(errorMessage, MainWindow.ErrorColor, 3000);
                 return false;
             }
             return true;
@@ -448,25 +448,25 @@ namespace torvodex.Services
 
             if (string.IsNullOrWhiteSpace(projectName))
             {
-                await _window.ShowNotificationAsync("Debes indicar un nombre de proyecto", "#f80707", 3000);
+                await _window.ShowNotificationAsync("Debes indicar un nombre de proyecto", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(siteName))
             {
-                await _window.ShowNotificationAsync("Debes seleccionar o crear un sitio web", "#f80707", 3000);
+                await _window.ShowNotificationAsync("Debes seleccionar o crear un sitio web", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(virtualPath))
             {
-                await _window.ShowNotificationAsync("Debes indicar una ruta virtual", "#f80707", 3000);
+                await _window.ShowNotificationAsync("Debes indicar una ruta virtual", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(physicalPath))
             {
-                await _window.ShowNotificationAsync("Debes indicar una ruta física", "#f80707", 3000);
+                await _window.ShowNotificationAsync("Debes indicar una ruta física", MainWindow.ErrorColor, 3000);
                 return false;
             }
 
@@ -482,7 +482,7 @@ namespace torvodex.Services
                 if (_window.chkBack?.IsOn == true) list.Add(InstallTarget.BACK);
                 if (list.Count == 0)
                 {
-                    await _window.ShowNotificationAsync("Debes seleccionar Frontend y/o Backend para continuar.", "#f80707", 3000);
+                    await _window.ShowNotificationAsync("Debes seleccionar Frontend y/o Backend para continuar.", MainWindow.ErrorColor, 3000);
                     return false;
                 }
                 targets = list;
@@ -537,7 +537,7 @@ namespace torvodex.Services
                         await Owner._window.ShowNotificationAsync(
                             $"La carpeta de destino del {t} ya existe y contiene archivos:\n{fullDest}\n" +
                             $"Elige otra ruta o vacíala antes de continuar.",
-                            "#f80707", 3000);
+                            MainWindow.ErrorColor, 3000);
                         return false;
                     }
 
@@ -546,7 +546,7 @@ namespace torvodex.Services
                 }
                 catch (Exception ex)
                 {
-                    await Owner._window.ShowNotificationAsync("No se pudo validar la ruta física: " + ex.Message, "#f80707", 3000);
+                    await Owner._window.ShowNotificationAsync("No se pudo validar la ruta física: " + ex.Message, MainWindow.ErrorColor, 3000);
                     return false; // fallo seguro: mejor bloquear que sobreescribir
                 }
             }
@@ -585,13 +585,13 @@ namespace torvodex.Services
                         await Owner._window.ShowNotificationAsync(
                             $"En el sitio '{siteName}' ya existe una aplicación en '{vpToCheck}' " +
                             $"con contenido en '{iisPhysicalPath}'. Elige otra ruta virtual o deja ese directorio vacío.",
-                            "#f80707", 3000);
+                            MainWindow.ErrorColor, 3000);
                         return false;
                     }
                 }
                 catch (Exception ex)
                 {
-                    await Owner._window.ShowNotificationAsync("No se pudo validar la ruta virtual en IIS: " + ex.Message, "#f80707", 3000);
+                    await Owner._window.ShowNotificationAsync("No se pudo validar la ruta virtual en IIS: " + ex.Message, MainWindow.ErrorColor, 3000);
                     return false;
                 }
             }

@@ -12,7 +12,7 @@ namespace torvodex.Views
     // Ventana del asistente: cada paso es un StackPanel de MainContainer y NavigationManager los recorre.
     public partial class MainWindow : Window
     {
-        private const string ErrorColor = "#f80707";
+        public const string ErrorColor = "#f80707";
         private const string SuccessColor = "#2eb2ab";
 
         private readonly Animation _animation = new Animation();
