@@ -54,18 +54,18 @@ namespace torvodex.Helpers
             };
             exitAnim.Completed += (s, e) => From.Visibility = Visibility.Collapsed;
 
-            var toTransform2 = From.RenderTransform as TranslateTransform;
-            if (toTransform2 != null)
+            var fromTransform = From.RenderTransform as TranslateTransform;
+            if (fromTransform != null)
             {
-                toTransform2.X = centerX;
-                toTransform2.BeginAnimation(TranslateTransform.XProperty, exitAnim);
+                fromTransform.X = centerX;
+                fromTransform.BeginAnimation(TranslateTransform.XProperty, exitAnim);
             }
             else
             {
-                toTransform2 = new TranslateTransform();
-                From.RenderTransform = toTransform2;
-                toTransform2.X = centerX;
-                toTransform2.BeginAnimation(TranslateTransform.XProperty, exitAnim);
+                fromTransform = new TranslateTransform();
+                From.RenderTransform = fromTransform;
+                fromTransform.X = centerX;
+                fromTransform.BeginAnimation(TranslateTransform.XProperty, exitAnim);
             }
 
             var entryAnim = new DoubleAnimation(entryX, 0, TimeSpan.FromSeconds(0.3))

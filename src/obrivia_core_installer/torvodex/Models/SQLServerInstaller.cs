@@ -112,11 +112,9 @@ namespace torvodex.Models
         private string GetSqlExpressInstallerPath()
         {
             var files = Directory.GetFiles(TempFolder, "SQLEXPR_x64*.exe");
-            var mostRecentFile = files
+            return files
                 .OrderByDescending(f => File.GetCreationTime(f))
                 .FirstOrDefault();
-
-            return mostRecentFile;
         }
 
         /// <summary>
@@ -125,11 +123,9 @@ namespace torvodex.Models
         private string GetSqlInstallerPath()
         {
             var files = Directory.GetFiles(TempFolder, "SQLServer2022-DEV-x64*.exe");
-            var mostRecentFile = files
+            return files
                 .OrderByDescending(f => File.GetCreationTime(f))
                 .FirstOrDefault();
-
-            return mostRecentFile;
         }
 
         public void ExtractSetupFiles()

@@ -199,8 +199,7 @@ namespace torvodex.Services
                 // Si existe un valor después y no es otro switch → par clave:valor
                 if (i + 1 < args.Length && !args[i + 1].StartsWith("--"))
                 {
-                    var val = args[++i];
-                    map[a] = val;
+                    map[a] = args[++i];
                 }
                 else
                 {

@@ -215,8 +215,8 @@ namespace torvodex.Services
 
             foreach (var file in dir.GetFiles())
             {
-                var tempFile = Path.Combine(destinationDir, file.Name);
-                file.CopyTo(tempFile, true);
+                var destFile = Path.Combine(destinationDir, file.Name);
+                file.CopyTo(destFile, true);
             }
 
             foreach (var subdir in dir.GetDirectories())
@@ -284,12 +284,12 @@ namespace torvodex.Services
 
                 var vbContent = await File.ReadAllTextAsync(vbFile);
 
-                var csCode = new CodeWithOptions(vbContent)
+                var vbCode = new CodeWithOptions(vbContent)
                                 .SetFromLanguage("Visual Basic")
                                 .SetToLanguage("C#")
                                 .WithTypeReferences(metadataReferences);
 
-                var result = await ICSharpCode.CodeConverter.CodeConverter.ConvertAsync(csCode);
+                var result = await ICSharpCode.CodeConverter.CodeConverter.ConvertAsync(vbCode);
 
                 if (!string.IsNullOrWhiteSpace(result.ConvertedCode))
                 {

@@ -124,8 +124,8 @@ namespace torvodex.Models
 
                 if (!preparedExists || !preparedMatches)
                 {
-                    // Lock de preparación por paquete y versión
-                    await using var prepFileLock = await torvodex.Helpers.PrepCoordinator.AcquireAsync(
+                    // Lock de preparación por paquete
+                    await using var prepFileLock = await PrepCoordinator.AcquireAsync(
                         ConfigManager.Config.PackageId,
                         selectedVersion
                     ).ConfigureAwait(false);
@@ -868,12 +868,12 @@ namespace torvodex.Models
             Directory.CreateDirectory(preparedUpdaterPath);
 
             var libFw = Path.Combine(extractedFolder, "lib", "net9.0");
-            var contentFwA = Path.Combine(extractedFolder, "contentFiles", "any", "any");
+            var contentFilesPath = Path.Combine(extractedFolder, "contentFiles", "any", "any");
 
             if (Directory.Exists(libFw))
                 Utils.CopyDirectory(libFw, preparedUpdaterPath);
-            if (Directory.Exists(contentFwA))
-                Utils.CopyDirectory(contentFwA, preparedUpdaterPath);
+            if (Directory.Exists(contentFilesPath))
+                Utils.CopyDirectory(contentFilesPath, preparedUpdaterPath);
 
             Directory.Delete(extractedFolder, true);
         }
@@ -978,8 +978,7 @@ namespace torvodex.Models
             {
                 if (Directory.Exists(physicalPath))
                 {
-                    var hasAny = Directory.EnumerateFileSystemEntries(physicalPath).Any();
-                    if (hasAny)
+                    if (Directory.EnumerateFileSystemEntries(physicalPath).Any())
                     {
                         EventLogger.Log(
                             $"Conflicto: la ruta física '{physicalPath}' ya existe y no está vacía. Cancelando instalación de {target}.",
