@@ -1,6 +1,8 @@
 using System.Management;
 using System.Globalization;
 
+namespace torvodex.Helpers;
+
 public static class SystemInfo
 {
     /// <summary>
