@@ -64,19 +64,19 @@ namespace torvodex.Helpers
                     Directory.CreateDirectory(directory.Replace(originPath, destinationPath));
                 }
 
-                foreach (string origin_file in Directory.GetFiles(originPath, "*.*", SearchOption.AllDirectories))
+                foreach (string originFile in Directory.GetFiles(originPath, "*.*", SearchOption.AllDirectories))
                 {
-                    string destiny_file = origin_file.Replace(originPath, destinationPath);
-                    File.Copy(origin_file, destiny_file, true);
+                    string destinationFile = originFile.Replace(originPath, destinationPath);
+                    File.Copy(originFile, destinationFile, true);
 
                     // Works only on Windows
                     if (OperatingSystem.IsWindows())
                     {
                         if (copySecurity)
                         {
-                            var destinationSecurity = new FileInfo(origin_file).GetAccessControl();
+                            var destinationSecurity = new FileInfo(originFile).GetAccessControl();
                             destinationSecurity.SetAccessRuleProtection(true, true);
-                            new FileInfo(destiny_file).SetAccessControl(destinationSecurity);
+                            new FileInfo(destinationFile).SetAccessControl(destinationSecurity);
                         }
                     }
                 }
@@ -97,10 +97,10 @@ namespace torvodex.Helpers
                 }
 
                 Directory.CreateDirectory(destinationPath);
-                foreach (string dirPath in Directory.GetDirectories(originPath).Concat(Directory.GetFiles(originPath)))
+                foreach (string entryPath in Directory.GetDirectories(originPath).Concat(Directory.GetFiles(originPath)))
                 {
-                    string newPath = Path.Combine(destinationPath, Path.GetFileName(dirPath));
-                    Directory.Move(dirPath, newPath);
+                    string newPath = Path.Combine(destinationPath, Path.GetFileName(entryPath));
+                    Directory.Move(entryPath, newPath);
                 }
             }
             catch (Exception)
